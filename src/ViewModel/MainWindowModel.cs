@@ -40,7 +40,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             {
                 _fileInfoList = value;
                 this.OnPropertyChanged(nameof(FileInfoList));
-                OnPropertyChanged(new(nameof(FileListTitle)));
+                OnPropertyChanged(new System.ComponentModel.PropertyChangedEventArgs(nameof(FileListTitle)));
             }
         }
         public string FileListTitle { get => FileInfoList.Count > 0 ? $"文件列表({FileInfoList.Count})" : "文件列表"; set { _fileListTitle = value; OnPropertyChanged(nameof(FileListTitle)); } }

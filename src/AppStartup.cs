@@ -1,0 +1,51 @@
+using System;
+using Evmevik.Application.UploadBadgeOffline.Dto;
+using Evmevik.Application.UploadBadgeOffline.Options;
+using Evmevik.Application.UploadBadgeOffline.Service;
+using Evmevik.Application.UploadBadgeOffline.ViewModel;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Serilog;
+
+namespace Evmevik.Application.UploadBadgeOffline;
+
+/// <summary>
+/// The composition of the program, from appsettings.json beside the executable.
+/// </summary>
+public static class AppStartup
+{
+    public static IServiceProvider App { get; private set; }
+
+    /// <summary>
+    /// appsettings.json, the values that local settings are laid over.
+    /// </summary>
+    public static IConfiguration Configuration { get; private set; }
+
+    public static IHost Build(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
+        {
+            ContentRootPath = AppContext.BaseDirectory
+        });
+        builder.Logging.ClearProviders().AddSerilog();
+        Configuration = builder.Configuration;
+        var services = builder.Services;
+        services.Configure<UsbOptions>(builder.Configuration.GetSection("Usb"));
+        services.AddSingleton(builder.Configuration.Get<CommonSettingsOptions>());
+        services.AddSingleton<MainWindowModel>();
+        services.AddSingleton<UpgradeViewModel>();
+        services.AddSingleton<UsbJob>();
+        services.AddSingleton<RemoteLogStore>();
+        services.AddHostedService(sp => sp.GetRequiredService<RemoteLogStore>());
+        services.AddSingleton<IUploadService, UploadService>();
+        services.AddSingleton<IUploadProvider, HttpUploadProvider>();
+        services.AddSingleton<IUploadProvider, OssUploadProvider>();
+        services.AddSingleton<IUploadProvider, FtpUploadProvider>();
+        services.AddSingleton(new StartupInfo { Args = args });
+        var host = builder.Build();
+        App = host.Services;
+        App.GetRequiredService<CommonSettingsOptions>().RefreshConfig(0);
+        return host;
+    }
+}
