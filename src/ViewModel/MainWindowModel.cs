@@ -556,7 +556,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                     {
                         sp.Open();
                     }
-                    var currentTime = await NtpTime.GetNetworkTimeAsync("172.31.101.21");
+                    var currentTime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
                     string command = $"AT+STIME={currentTime.ToString("yyyyMMddHHmmss")}";
                     Serilog.Log.Information("设置时间:{command},{serialName}", command, sp.PortName);
                     sp.WriteLine(command);

@@ -30,7 +30,8 @@ public partial class NetworkSettingsView : UserControl
         var (server, ntp) = await Task.Run(() =>
         {
             var serverHost = Uri.TryCreate(serverUrl, UriKind.Absolute, out var uri) ? uri.Host : serverUrl;
-            return (NtpTime.PingHost(serverHost), NtpTime.PingHost(ntpServer));
+            return (!string.IsNullOrWhiteSpace(serverHost) && NtpTime.PingHost(serverHost),
+                !string.IsNullOrWhiteSpace(ntpServer) && NtpTime.PingHost(ntpServer));
         });
         TestResult.Text = $"服务器：{(server ? "可连接" : "不可连接")}  时间服务器：{(ntp ? "可连接" : "不可连接")}";
     }

@@ -338,7 +338,7 @@ public partial class SettingsView : UserControl
             // The network time is fetched once and the same value is written to every enabled port
             // in turn, so later badges lag by however long the earlier ports took. The timestamp
             // is sent as 14 digits, year first down to seconds, after AT+STIME=.
-            var currenttime = await NtpTime.GetNetworkTimeAsync("172.31.101.21");
+            var currenttime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
             var model = AppStartup.App.GetRequiredService<MainWindowModel>();
             foreach (string portName in model.EnablePortNames.Keys)
             {
