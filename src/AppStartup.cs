@@ -2,6 +2,7 @@ using System;
 using Evmevik.Application.UploadBadgeOffline.Dto;
 using Evmevik.Application.UploadBadgeOffline.Options;
 using Evmevik.Application.UploadBadgeOffline.Service;
+using Evmevik.Application.UploadBadgeOffline.Utils;
 using Evmevik.Application.UploadBadgeOffline.ViewModel;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
@@ -17,11 +18,6 @@ public static class AppStartup
 {
     public static IServiceProvider App { get; private set; }
 
-    /// <summary>
-    /// appsettings.json, the values that local settings are laid over.
-    /// </summary>
-    public static IConfiguration Configuration { get; private set; }
-
     public static IHost Build(string[] args)
     {
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
@@ -29,10 +25,11 @@ public static class AppStartup
             ContentRootPath = AppContext.BaseDirectory
         });
         builder.Logging.ClearProviders().AddSerilog();
-        Configuration = builder.Configuration;
         var services = builder.Services;
         services.Configure<UsbOptions>(builder.Configuration.GetSection("Usb"));
-        services.AddSingleton(builder.Configuration.Get<CommonSettingsOptions>());
+        // The settings in force: the locally saved ones laid over appsettings.json, once.
+        services.AddSingleton(new ConfigurationBuilder().AddConfiguration(builder.Configuration)
+            .AddInMemoryCollection(LiteDbUtils.GetLocalSettings()).Build().Get<CommonSettingsOptions>());
         services.AddSingleton<MainWindowModel>();
         services.AddSingleton<UpgradeViewModel>();
         services.AddSingleton<UsbJob>();
@@ -45,7 +42,7 @@ public static class AppStartup
         services.AddSingleton(new StartupInfo { Args = args });
         var host = builder.Build();
         App = host.Services;
-        App.GetRequiredService<CommonSettingsOptions>().RefreshConfig(0);
+        App.GetRequiredService<CommonSettingsOptions>().RefreshConfig(5000);
         return host;
     }
 }

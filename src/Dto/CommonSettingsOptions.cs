@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Evmevik.Application.UploadBadgeOffline.Service;
-using Evmevik.Application.UploadBadgeOffline.Utils;
 using Evmevik.Application.UploadBadgeOffline.ValueObjects;
 using Microsoft.Extensions.Configuration;
 using Serilog;
@@ -13,8 +12,8 @@ using Serilog;
 namespace Evmevik.Application.UploadBadgeOffline.Dto;
 
 /// <summary>
-/// The settings in force: appsettings.json, overlaid by what was saved locally, or the company's
-/// config from the server. The settings view binds to this one instance.
+/// The settings in force: appsettings.json, overlaid at start by what was saved locally, or the
+/// company's config from the server. The settings views bind to this one instance.
 /// </summary>
 public partial class CommonSettingsOptions : ObservableObject
 {
@@ -33,28 +32,17 @@ public partial class CommonSettingsOptions : ObservableObject
 
     /// <summary>
     /// With timeoutMs above 0 the company's config is asked of the server, waiting at most that
-    /// long; an answer is applied and the origin becomes Server. Otherwise a Local origin reloads
-    /// the locally saved values over appsettings.json, and a Server origin keeps what it has.
+    /// long; an answer is applied and the origin becomes Server. Otherwise the settings in force,
+    /// as the views edit them, stay as they are.
     /// </summary>
     public void RefreshConfig(int timeoutMs)
     {
-        if (timeoutMs > 0)
-        {
-            var serverConfig = GetServerConfig(timeoutMs);
-            if (!string.IsNullOrWhiteSpace(serverConfig))
-            {
-                new ConfigurationBuilder().AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(serverConfig)))
-                    .Build().Bind(this);
-                ConfigOrigin = ConfigOriginEnum.Server;
-                return;
-            }
-        }
-
-        if (ConfigOrigin == ConfigOriginEnum.Local)
-        {
-            new ConfigurationBuilder().AddConfiguration(AppStartup.Configuration)
-                .AddInMemoryCollection(LiteDbUtils.GetLocalSettings()).Build().Bind(this);
-        }
+        if (timeoutMs <= 0) return;
+        var serverConfig = GetServerConfig(timeoutMs);
+        if (string.IsNullOrWhiteSpace(serverConfig)) return;
+        new ConfigurationBuilder().AddJsonStream(new MemoryStream(Encoding.UTF8.GetBytes(serverConfig)))
+            .Build().Bind(this);
+        ConfigOrigin = ConfigOriginEnum.Server;
     }
 
     private string GetServerConfig(int timeoutMs)

@@ -133,12 +133,9 @@ public static class LiteDbUtils
     public static void SetAutoUpload(bool autoUpload) => SaveSettings(("AutoUpload", autoUpload.ToString()));
 
     /// <summary>
-    /// The saved flag, else the value in force.
+    /// The AutoUpload in force: saved locally, or from the company's config.
     /// </summary>
-    public static bool IsAutoUpload() =>
-        GetLocalSettings().TryGetValue("AutoUpload", out var value)
-            ? bool.Parse(value)
-            : AppStartup.App.GetRequiredService<CommonSettingsOptions>().AutoUpload;
+    public static bool IsAutoUpload() => AppStartup.App.GetRequiredService<CommonSettingsOptions>().AutoUpload;
 
     public static void SetUploadType(UploadTypeEnum uploadType) => SaveSettings(("UploadType", uploadType.ToString()));
 
@@ -164,7 +161,7 @@ public static class LiteDbUtils
         SaveSettings(("ServerUrl", serverUrl), ("NtpServer", ntpServer));
 
     /// <summary>
-    /// The saved settings by configuration key, as RefreshConfig lays them over appsettings.json.
+    /// The saved settings by configuration key, as the start lays them over appsettings.json.
     /// </summary>
     public static Dictionary<string, string> GetLocalSettings()
     {

@@ -1454,8 +1454,8 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 {
                     EnableTypeFilter = false;
                     var group = _uploadChannel.Keys.GroupBy(t => Path.GetFileNameWithoutExtension(t).Split('_').First()).ToList();
-                    // Settings are reread before each pass, so upload type and delete-after-upload
-                    // changes apply without a restart.
+                    // The settings in force are read on each pass, so upload type and
+                    // delete-after-upload changes made in the settings apply without a restart.
                     _commonSettingsOptions.RefreshConfig(0);
                     foreach (var deviceFiles in group)
                     {

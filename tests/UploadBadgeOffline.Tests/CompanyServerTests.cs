@@ -79,31 +79,32 @@ public class CompanyServerTests(ServerFixture server)
     }
 
     [Fact]
-    public void RefreshConfigTakesTheCompanyConfigFromTheServerWhenThereIsOne()
+    public void TheStartTakesTheCompanyConfigFromTheServerWhenThereIsOne()
     {
         TestData.ClearSettings();
+        LiteDbUtils.SetAutoUpload(true);
         var configs = Directory.CreateDirectory(Path.Combine(server.DataDir, "configs")).FullName;
         File.WriteAllText(Path.Combine(configs, "示例科创.json"),
-            "{\"UploadType\":\"oss\",\"UploadDelete\":true,\"OssConfig\":{\"OssBucketName\":\"server-bucket\"}}");
+            "{\"UploadType\":\"oss\",\"AutoUpload\":false,\"UploadDelete\":true,\"OssConfig\":{\"OssBucketName\":\"server-bucket\"}}");
         try
         {
             using (AppStartup.Build([]))
             {
                 var options = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
-                options.RefreshConfig(5000);
                 Assert.Equal((ConfigOriginEnum.Server, "oss", true, "server-bucket"),
                     (options.ConfigOrigin, options.UploadType, options.UploadDelete, options.OssConfig.OssBucketName));
+                Assert.False(LiteDbUtils.IsAutoUpload());
             }
         }
         finally
         {
             File.Delete(Path.Combine(configs, "示例科创.json"));
+            TestData.ClearSettings();
         }
 
         using (AppStartup.Build([]))
         {
             var options = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
-            options.RefreshConfig(5000);
             Assert.Equal((ConfigOriginEnum.Local, "http", "recordings"),
                 (options.ConfigOrigin, options.UploadType, options.OssConfig.OssBucketName));
         }

@@ -50,20 +50,18 @@ public class LiteDbUtilsTests
     }
 
     [Fact]
-    public void SavedSettingsAreReadBackByRefreshConfigOverAppSettings()
+    public void SavedSettingsAreInForceFromTheStartAndAnEditSurvivesRefreshConfig()
     {
-        using var host = AppStartup.Build([]);
         TestData.ClearSettings();
         try
         {
-            var options = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
             LiteDbUtils.SaveUploadType(UploadTypeEnum.ftp);
             LiteDbUtils.SetAutoUpload(false);
             LiteDbUtils.SetUploadCompletedDelete(true);
             LiteDbUtils.SaveFtpUploadConfig("127.0.0.1", 2121, "user1", "pass1", "audio", false, 50);
             LiteDbUtils.SaveNetworkConfig("http://127.0.0.1:5081", "localhost");
-
-            options.RefreshConfig(0);
+            using var host = AppStartup.Build([]);
+            var options = AppStartup.App.GetRequiredService<CommonSettingsOptions>();
 
             Assert.Equal("ftp", options.UploadType);
             Assert.False(options.AutoUpload);
@@ -74,11 +72,10 @@ public class LiteDbUtilsTests
             Assert.Equal(("http://127.0.0.1:5081", "localhost"), (options.ServerUrl, options.NtpServer));
             Assert.Equal("http://127.0.0.1:5080/files/", options.HttpConfig.UploadEndpoint);
 
-            // A config from the server is kept: local values are not laid over it.
-            options.ConfigOrigin = ConfigOriginEnum.Server;
-            LiteDbUtils.SetUploadType(UploadTypeEnum.oss);
+            // What a settings view typed in and has not saved yet stays in force.
+            options.FtpConfig.FtpHost = "localhost";
             options.RefreshConfig(0);
-            Assert.Equal("ftp", options.UploadType);
+            Assert.Equal("localhost", options.FtpConfig.FtpHost);
         }
         finally
         {
