@@ -102,8 +102,11 @@ namespace HandyControl.Controls
         }
     }
 
-    /// <summary>A panel at one side of its area, shown while IsOpen.</summary>
-    public class Drawer : ContentControl
+    /// <summary>
+    /// A panel at one side of its area, shown while IsOpen. A Border, so its Background is drawn
+    /// under its child.
+    /// </summary>
+    public class Drawer : Border
     {
         public static readonly DependencyProperty IsOpenProperty = DependencyProperty.Register(
             nameof(IsOpen), typeof(bool), typeof(Drawer),
