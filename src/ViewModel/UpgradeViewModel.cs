@@ -119,13 +119,16 @@ public partial class UpgradeViewModel(ILogger<UpgradeViewModel> logger, CommonSe
     }
 
     /// <summary>
-    /// Copies next/ over the main folder.
+    /// Copies next/ over the main folder, all but the next program's own logs (App writes them under
+    /// logs/ beside the executable and holds today's file open).
     /// </summary>
     public void OverrideMainProgramFile()
     {
         foreach (var file in Directory.GetFiles(NextDirectory, "*", SearchOption.AllDirectories))
         {
-            var target = Path.Combine(MainDirectory, Path.GetRelativePath(NextDirectory, file));
+            var relativePath = Path.GetRelativePath(NextDirectory, file);
+            if (relativePath.StartsWith($"logs{Path.DirectorySeparatorChar}")) continue;
+            var target = Path.Combine(MainDirectory, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(file, target, true);
         }

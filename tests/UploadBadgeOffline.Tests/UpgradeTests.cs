@@ -36,7 +36,7 @@ public class UpgradeTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task ANewerVersionIsDownloadedUnpackedIntoNextAndCopiedOverTheMainFolder()
+    public async Task ANewerVersionIsDownloadedUnpackedIntoNextAndCopiedOverTheMainFolderButItsLogs()
     {
         using var host = AppStartup.Build([]);
         var upgrade = AppStartup.App.GetRequiredService<UpgradeViewModel>();
@@ -68,9 +68,12 @@ public class UpgradeTests(ServerFixture server)
             Assert.True(upgrade.ShouldBeUseNext());
             Assert.False(upgrade.IsNextProgram());
 
+            Directory.CreateDirectory(Path.Combine(next, "logs"));
+            File.WriteAllText(Path.Combine(next, "logs", "log-20260801.txt"), "next's log");
             upgrade.OverrideMainProgramFile();
             Assert.Equal("new", File.ReadAllText(Path.Combine(upgrade.MainDirectory, "UploadBadgeOffline.exe")));
             Assert.Equal("lib", File.ReadAllText(Path.Combine(upgrade.MainDirectory, "lib", "readme.txt")));
+            Assert.False(Directory.Exists(Path.Combine(upgrade.MainDirectory, "logs")));
 
             File.WriteAllBytes(Path.Combine(next, "UploadBadgeOffline.dll"), ProgramOfVersion("1.0.0.0"));
             Assert.False(upgrade.ShouldBeUseNext());
