@@ -35,13 +35,13 @@ public class StartupTests
         var dropped = false;
         var started = DateTime.Now;
         job.AddTask(ran.Set, TimeSpan.FromMilliseconds(300));
-        job.AddTask(() => dropped = true, TimeSpan.FromSeconds(1));
         job.Start();
 
         Assert.True(ran.Wait(TimeSpan.FromSeconds(5)));
         Assert.True(DateTime.Now - started >= TimeSpan.FromMilliseconds(300));
+        job.AddTask(() => dropped = true, TimeSpan.FromMilliseconds(300));
         job.Dispose();
-        Thread.Sleep(1200);
+        Thread.Sleep(1000);
         Assert.False(dropped);
     }
 }
