@@ -13,10 +13,10 @@ public static class Md5Utils
     /// </summary>
     public static string CreateMd5(string input)
     {
-        // Characters outside ASCII are encoded as '?' before hashing.
+        // The string is hashed as its UTF-8 bytes.
         using (var md5 = MD5.Create())
         {
-            var inputBytes = Encoding.ASCII.GetBytes(input);
+            var inputBytes = Encoding.UTF8.GetBytes(input);
             var hash       = md5.ComputeHash(inputBytes);
             return ToHexString(hash);
         }
@@ -44,7 +44,7 @@ public static class Md5Utils
     {
         try
         {
-            using (var fs = new FileStream(filePath, FileMode.Open))
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 using (var md5 = MD5.Create())
                 {
@@ -80,7 +80,7 @@ public static class Md5Utils
     {
         try
         {
-            using (var fs = new FileStream(filePath, FileMode.Open))
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 using (var md5 = MD5.Create())
                 {
@@ -126,7 +126,7 @@ public static class Md5Utils
     {
         try
         {
-            using (var fs = new FileStream(filePath, FileMode.Open))
+            using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 using (var md5 = MD5.Create())
                 {

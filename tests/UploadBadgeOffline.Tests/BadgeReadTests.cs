@@ -38,5 +38,6 @@ public class BadgeReadTests
         Assert.Equal(Md5Utils.GetHashCodeFromFile(partial), prefixHash);
         Assert.Equal(Md5Utils.GetHashCodeFromFile(source), running.Hash!.ToHexString());
         Assert.NotEqual(Md5Utils.GetHashCodeFromFile(source), Md5Utils.GetHashCodeFromFile(source + ".missing"));
+        Assert.NotEqual(Md5Utils.CreateMd5("工牌"), Md5Utils.CreateMd5("录音"));
     }
 }
