@@ -310,8 +310,8 @@ public partial class SettingsView : UserControl
     private void CheckUpdate(object sender, RoutedEventArgs e)
     {
         var upgradeViewModel = AppStartup.App.GetRequiredService<UpgradeViewModel>();
-        // The continuation runs off the UI thread, so the dialog has to be created through the
-        // Dispatcher. t.Result rethrows if the check failed.
+        // The continuation runs off the UI thread, so either dialog has to be created through the
+        // Dispatcher. A failed check is logged by CheckUpdate and answers false.
         upgradeViewModel.CheckUpdate().ContinueWith(t =>
         {
             if (t.Result)
@@ -325,7 +325,7 @@ public partial class SettingsView : UserControl
             }
             else
             {
-                MessageBox.Show("当前已是最新版本");
+                App.Current.Dispatcher.Invoke(() => MessageBox.Show("当前已是最新版本"));
             }
         }).ConfigureAwait(false);
     }
