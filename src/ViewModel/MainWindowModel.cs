@@ -365,7 +365,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                     // every other known port is sent "AT+MOUNT" again.
                     if (EnablePortNames.Any(t => t.Value <= 0))
                     {
-                        foreach (var enablePort in enablePorts)
+                        foreach (var enablePort in enablePorts.Except(removeNames))
                         {
                             if (EnablePortNames[enablePort] == 0)
                             {
@@ -538,11 +538,12 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// <summary>
         /// Sends "AT+STIME=yyyyMMddHHmmss" using network time to every port whose state is below 1.
         /// For example, 14:05:09 on a given day is sent as that day's digits followed by 140509.
-        /// The reply is handled by DataReceivedHandler. Any failure ends the pass quietly, and the
-        /// next scan tries again.
+        /// The reply is handled by DataReceivedHandler, which closes the port. Any failure closes
+        /// the port and ends the pass quietly, and the next scan tries again.
         /// </summary>
         private async Task SetTimeAsync()
         {
+            SerialPort sp = null;
             try
             {
                 foreach (var portName in EnablePortNames)
@@ -551,7 +552,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                     {
                         continue;
                     }
-                    var sp = CreateSerialPort(portName.Key, DataReceivedHandler);
+                    sp = CreateSerialPort(portName.Key, DataReceivedHandler);
                     if (!sp.IsOpen)
                     {
                         sp.Open();
@@ -565,6 +566,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             }
             catch (Exception)
             {
+                sp?.SafeClose();
             }
         }
 
@@ -1055,6 +1057,11 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                         thisFileReadValue = cachedLength;
                         fileMode = FileMode.Append;
                     }
+                    else
+                    {
+                        md5Calc.Dispose();
+                        md5Calc = null;
+                    }
                 }
                 var totalLength = fileInfo.Length;
 
@@ -1151,11 +1158,13 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 await Task.CompletedTask;
                 return;
             }
+            var claimed = false;
             try
             {
                 // Exchange makes the claim atomic, so a second caller racing past the read above
-                // still cannot enter.
-                if (Interlocked.Exchange(ref _running, 1) == 0)
+                // still cannot enter, and only the caller that claimed the flag clears it.
+                claimed = Interlocked.Exchange(ref _running, 1) == 0;
+                if (claimed)
                 {
                     var types = FilterFileTypes.ToArray();
                     var deviceCopy = DeviceList.ToArray();
@@ -1245,7 +1254,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             }
             finally
             {
-                Interlocked.Exchange(ref _running, 0);
+                if (claimed) Interlocked.Exchange(ref _running, 0);
             }
         }
 
@@ -1372,6 +1381,10 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                             {
                                 dataGridItemDto.StatusDesc = "待重试";
                             });
+                        }
+                        else
+                        {
+                            throw new InvalidOperationException($"fileUrl 为空！{file.CacheFilePath}");
                         }
                     }
                     return;
@@ -1529,7 +1542,6 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             {
                 App.Current.Dispatcher.Invoke(action);
             }
-            App.Current.Dispatcher.Invoke(action);
         }
 
         /// <summary>
