@@ -220,16 +220,12 @@ public partial class MainWindow
                 switch (wParam.ToInt32())
                 {
                     case DBT_DEVICEARRIVAL:
-                        // On arrival the file list is reloaded after the device scan finishes. The
-                        // ContinueWith returns an inner task that the outer await does not wait
-                        // for, so LoadFilesAsync runs detached.
+                        // On arrival the file list is reloaded once the device scan has finished;
+                        // a failed scan skips the reload.
                         _ = Task.Run(async () =>
                         {
-                            await _viewModel.ScanDeviceAsync()
-                                .ContinueWith(async t =>
-                                {
-                                    await _viewModel.LoadFilesAsync();
-                                });
+                            await _viewModel.ScanDeviceAsync();
+                            await _viewModel.LoadFilesAsync();
                         });
                         break;
 
@@ -312,8 +308,8 @@ public partial class MainWindow
             {
                 var status = new[]
                     {StatusValueEnum.Wait, StatusValueEnum.Stop, StatusValueEnum.Uploading};
-                var checkedFileInfoList = _viewModel.FileInfoList
-                    .Where(t => status.Contains(t.Status)).ToList();
+                var checkedFileInfoList = this.Dispatcher.Invoke(() => _viewModel.FileInfoList
+                    .Where(t => status.Contains(t.Status)).ToList());
                 foreach (var file in checkedFileInfoList)
                 {
                     this.Dispatcher.Invoke(() =>
@@ -339,8 +335,8 @@ public partial class MainWindow
             {
                 var status = new[]
                     {StatusValueEnum.Wait, StatusValueEnum.Pause, StatusValueEnum.Uploading};
-                var checkedFileInfoList = _viewModel.FileInfoList
-                    .Where(t => status.Contains(t.Status)).ToList();
+                var checkedFileInfoList = this.Dispatcher.Invoke(() => _viewModel.FileInfoList
+                    .Where(t => status.Contains(t.Status)).ToList());
                 foreach (var file in checkedFileInfoList)
                 {
                     this.Dispatcher.Invoke(() =>
