@@ -166,7 +166,7 @@ public class UsbUtils
                             ShortPnpDeviceId = GetShortName(pnpDeviceId),
                             TotalFreeSpace =
                                 property.FirstOrDefault(t => t.Name == "FreeSpace")
-                                       ?.Value.ToString() is var val
+                                       ?.Value?.ToString() is var val
                                 && long.TryParse(val, out var x)
                                     ? x
                                     : 0
