@@ -44,15 +44,15 @@ public class LocalConfigUtils
             // empty list.
             var result = col.FindOne(t => t.ConfigName == "Local");
             if (result != null) return result.ExcludeCOMNames;
-            var connectionModel = new ConfigModel
+            var configModel = new ConfigModel
             {
                 ConfigName       = "Local",
                 ExcludeCOMNames = new List<string>()
             };
             // ConfigName has a unique index, so inserting a second "Local" record throws.
             col.EnsureIndex(x => x.ConfigName, true);
-            col.Insert(connectionModel);
-            return connectionModel.ExcludeCOMNames;
+            col.Insert(configModel);
+            return configModel.ExcludeCOMNames;
         }
     }
 
@@ -71,13 +71,13 @@ public class LocalConfigUtils
             var result = col.FindOne(t => t.ConfigName == "Local");
             if (result == null)
             {
-                var connectionModel = new ConfigModel
+                var configModel = new ConfigModel
                 {
                     ConfigName       = "Local",
                     ExcludeCOMNames = coms
                 };
                 col.EnsureIndex(x => x.ConfigName, true);
-                col.Insert(connectionModel);
+                col.Insert(configModel);
             }
             else
             {

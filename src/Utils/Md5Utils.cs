@@ -58,9 +58,9 @@ public static class Md5Utils
                         md5.TransformBlock(buffer, 0, count, buffer2, 0);
                         newMd5.TransformBlock(buffer, 0, count, buffer2, 0);
                         curSize += count;
-                        var git = endIndex - curSize;
+                        var remaining = endIndex - curSize;
                         count = fs.Read(buffer, 0,
-                                        git <= buffer.Length && git.HasValue ? (int)git.Value : buffer.Length);
+                                        remaining <= buffer.Length && remaining.HasValue ? (int)remaining.Value : buffer.Length);
                     }
 
                     md5.TransformFinalBlock(buffer, 0, 0);
@@ -98,9 +98,9 @@ public static class Md5Utils
                     {
                         md5.TransformBlock(buffer, 0, count, buffer2, 0);
                         curSize += count;
-                        var git = endIndex - curSize;
+                        var remaining = endIndex - curSize;
                         count = fs.Read(buffer, 0,
-                                        git <= buffer.Length && git.HasValue ? (int)git.Value : buffer.Length);
+                                        remaining <= buffer.Length && remaining.HasValue ? (int)remaining.Value : buffer.Length);
                     }
 
                     // The empty final block must be processed before Hash can be read.

@@ -9,9 +9,9 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
     /// The fixed Guid is the COM identity; changing it makes this a different class to COM.
     /// </summary>
     [ComVisible(true), Guid("331F1768-05A9-4ddd-B86E-DAE34DDC998A"), ClassInterface(ClassInterfaceType.None)]
-    public class MyQueryCancelAutoPlay : Evmevik.Application.UploadBadgeOffline.Utils.IQueryCancelAutoPlay, IDisposable
+    public class MyQueryCancelAutoPlay : IQueryCancelAutoPlay, IDisposable
     {
-        private Evmevik.Application.UploadBadgeOffline.Utils.RunningObjectTableEntry rotEntry;
+        private RunningObjectTableEntry rotEntry;
 
         public MyQueryCancelAutoPlay()
         {
@@ -19,12 +19,12 @@ namespace Evmevik.Application.UploadBadgeOffline.Utils
             {
                 // A failed registration is swallowed, and the object then exists outside the
                 // running object table.
-                rotEntry = new Evmevik.Application.UploadBadgeOffline.Utils.RunningObjectTableEntry(this);
+                rotEntry = new RunningObjectTableEntry(this);
             }
             catch { }
         }
 
-        public int DisableAutoPlay(string pszPath, Evmevik.Application.UploadBadgeOffline.Utils.AutorunContent dwContentType, string pszLabel, int dwSerialNumber)
+        public int DisableAutoPlay(string pszPath, AutorunContent dwContentType, string pszLabel, int dwSerialNumber)
         { 
               
               // 查询当前的可移动磁盘，如果插入的设备是可移动磁盘，那么将其禁止AutoRun

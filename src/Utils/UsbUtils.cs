@@ -149,10 +149,10 @@ public class UsbUtils
             {
                 if (mediaType.ToLower() != "fixed hard disk media")
                 {
-                    foreach (var mangementObject in o.GetRelated("Win32_DiskPartition").OfType<ManagementObject>())
-                    foreach (var o1 in mangementObject.GetRelated("Win32_LogicalDisk"))
+                    foreach (var partition in o.GetRelated("Win32_DiskPartition").OfType<ManagementObject>())
+                    foreach (var logicalDisk in partition.GetRelated("Win32_LogicalDisk"))
                     {
-                        var property = o1.Properties.OfType<PropertyData>().ToArray();
+                        var property = logicalDisk.Properties.OfType<PropertyData>().ToArray();
                         var serialNumber =
                             property.FirstOrDefault(t => t.Name == "SerialNumber")
                                    ?.Value.ToString();
@@ -160,7 +160,7 @@ public class UsbUtils
                         // fills it from DriveInfo.
                         var diskInfo = new ExternalDiskInfo
                         {
-                            Name           = o1.Properties["Name"].Value.ToString(),
+                            Name           = logicalDisk.Properties["Name"].Value.ToString(),
                             PnpDeviceId    = pnpDeviceId,
                             SerialNumber   = HandleSerialNumber(serialNumber),
                             ShortPnpDeviceId = GetShortName(pnpDeviceId),
@@ -187,8 +187,7 @@ public class UsbUtils
             }
         }
 
-        var diskInfoArray = diskInfoList.ToArray();
-        return diskInfoArray;
+        return diskInfoList.ToArray();
     }
 
     /// <summary>
@@ -222,8 +221,8 @@ public class UsbUtils
         }
 
         var listDisk = new List<ExternalDiskInfo>();
-        var utils    = new ManagementObjectSearcher(null, $"SELECT * FROM Win32_PnPEntity");
-        var allPnp   = utils.Get().OfType<ManagementObject>().ToArray();
+        var searcher = new ManagementObjectSearcher(null, $"SELECT * FROM Win32_PnPEntity");
+        var allPnp   = searcher.Get().OfType<ManagementObject>().ToArray();
         logger.LogInformation("解析到磁盘数:{count}",                physicalDisks.Length);
         var stringBuilder = new System.Text.StringBuilder();
         foreach (var managementObject in allPnp)
@@ -287,10 +286,9 @@ public class UsbUtils
             {
                 // Serial priority is the matching PnP entity's serial, then the logical disk's,
                 // then the PnP short id.
-                var sb = !string.IsNullOrWhiteSpace(systemDisk.SerialNumber)
+                externalDiskInfo.SerialNumber = !string.IsNullOrWhiteSpace(systemDisk.SerialNumber)
                     ? systemDisk.SerialNumber
                     : externalDiskInfo.SerialNumber;
-                externalDiskInfo.SerialNumber = sb;
 
                 if (string.IsNullOrWhiteSpace(externalDiskInfo.SerialNumber))
                 {
@@ -322,9 +320,7 @@ public class UsbUtils
             logger.LogInformation("补全信息后：{list}", string.Join(Environment.NewLine, list2.ToArray()));
         }
 
-        var array = list.ToArray();
-
-        return array;
+        return list.ToArray();
     }
 
     /// <summary>
