@@ -67,7 +67,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         private readonly IUploadService _uploadService;
         internal readonly UsbOptions UsbOptions;
 
-        private readonly ConcurrentDictionary<string, DriveInfoDto> _addDrivcee = new();
+        private readonly ConcurrentDictionary<string, DriveInfoDto> _addedDevices = new();
         [ObservableProperty]
         private ObservableCollection<FileInfoLogModel> _historyLogs = new();
 
@@ -126,7 +126,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
             // Merges with an existing entry. Non-empty fields overwrite, IsChecked can only become
             // true, and a null DriveInfo keeps the old one.
-            _addDrivcee.AddOrUpdate(driveInfoDto.DeviceNo, _ => driveInfoDto, (k, device) =>
+            _addedDevices.AddOrUpdate(driveInfoDto.DeviceNo, _ => driveInfoDto, (k, device) =>
             {
                 if (!string.IsNullOrWhiteSpace(driveInfoDto.DeviceNo))
                 {
@@ -148,7 +148,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             });
             App.Current.Dispatcher.Invoke(() =>
             {
-                DeviceList = new ObservableCollection<DriveInfoDto>(_addDrivcee.Values);
+                DeviceList = new ObservableCollection<DriveInfoDto>(_addedDevices.Values);
             });
         }
 
@@ -206,25 +206,25 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             }));
         }
 
-        private static string FormatFileSize(string _size)
+        private static string FormatFileSize(string size)
         {
-            if (!long.TryParse(_size, out long _fileSize))
-                return _size;
-            double tmp = _fileSize / Convert.ToDouble(1024);
+            if (!long.TryParse(size, out long fileSize))
+                return size;
+            double kilobytes = fileSize / 1024d;
             // Sizes of 1000 KB and up switch to MB, and 1000 MB and up to GB. For example, 1,536
             // bytes shows "1.50 KB" and 2,000,000 bytes shows "1.91 MB". Text that does not parse
             // as a number is returned unchanged.
-            if (tmp > 1000 * 1024)
+            if (kilobytes > 1000 * 1024)
             {
-                return $"{tmp / (1024 * 1024):#0.00} GB";
+                return $"{kilobytes / (1024 * 1024):#0.00} GB";
             }
-            else if (tmp > 1000)
+            else if (kilobytes > 1000)
             {
-                return $"{tmp / 1024:#0.00} MB";
+                return $"{kilobytes / 1024:#0.00} MB";
             }
             else
             {
-                return $"{tmp:#0.00} KB";
+                return $"{kilobytes:#0.00} KB";
             }
         }
 
@@ -267,15 +267,15 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             }
             try
             {
-                List<byte> sb = new List<byte>();
+                List<byte> received = new List<byte>();
                 var cancellationTokenSource = new CancellationTokenSource(5000);
                 while (true)
                 {
                     if (serialPort.BytesToRead > 0)
                     {
-                        var bit = serialPort.ReadByte();
-                        sb.Add((byte)bit);
-                        if (bit == 10)
+                        var value = serialPort.ReadByte();
+                        received.Add((byte)value);
+                        if (value == 10)
                         {
                             break;
                         }
@@ -291,7 +291,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                     Thread.Sleep(100);
                 }
 
-                var info = Encoding.UTF8.GetString(sb.ToArray());
+                var info = Encoding.UTF8.GetString(received.ToArray());
                 _logger.LogInformation("收到串口 {name} 信息:{data}", serialPort.PortName, info.Trim());
                 // The badge confirms a clock set with this line. A value of 1 marks the port as
                 // done, and later scans skip it when setting the time.
@@ -303,8 +303,8 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
                 // A reply carrying an "ID" field means a badge answered the info probe. TryAdd
                 // with -1 leaves an existing state untouched.
-                var strDictInfo = ParseDInfo(info);
-                if (strDictInfo.TryGetValue("ID", out var deviceNo))
+                var fields = ParseDInfo(info);
+                if (fields.TryGetValue("ID", out var deviceNo))
                 {
                     EnablePortNames.TryAdd(serialPort.PortName, -1);
                     // Dropping the probe entry stops further info probes on this port.
@@ -334,7 +334,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// Background loop that runs once a second until disposal. It forgets vanished ports,
         /// probes new ones and drives the known ones through clock setting and mount.
         /// </summary>
-        private async Task ScanSerialPortAsyncAsync()
+        private async Task ScanSerialPortAsync()
         {
             var configExcludeComNames = LocalConfigUtils.GetExcludeCOMNames();
             Serilog.Log.Information("初始化排除扫描串口:{excludeComs}", string.Join(",", configExcludeComNames));
@@ -355,10 +355,10 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                     foreach (var removeName in removeNames)
                     {
                         _logger.LogWarning("检测到串口{name}已移除", removeName);
-                        CloseSerialPort(removeName);
+                        RemoveSerialPort(removeName);
                     }
-                    var data = names.Where(name => !EnablePortNames.ContainsKey(name)).ToArray();
-                    Parallel.ForEach(data, GetDeviceInfoFormSerialPort);
+                    var newPorts = names.Where(name => !EnablePortNames.ContainsKey(name)).ToArray();
+                    Parallel.ForEach(newPorts, GetDeviceInfoFromSerialPort);
 
                     // Port states: -1 means the badge is identified, 0 means it is waiting for its
                     // clock to be set, and 1 means the clock is set. Ports at 0 get the time;
@@ -432,7 +432,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             return serialPort;
         }
 
-        private void CloseSerialPort(string name)
+        private void RemoveSerialPort(string name)
         {
             if (EnablePortNames.TryGetValue(name, out var device))
             {
@@ -445,7 +445,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// sent. On the fifth skip it logs and closes once, and bumps the count to 6 so later scans
         /// return silently.
         /// </summary>
-        private void GetDeviceInfoFormSerialPort(string name)
+        private void GetDeviceInfoFromSerialPort(string name)
         {
             var model = _disablePortNames.GetOrAdd(name, t => new(0, CreateSerialPort(name, DataReceivedHandler)));
             if (model.RetryCount == 5)
@@ -503,7 +503,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 {
                     // The wrapper task finishes as soon as the async loop yields. The loop itself
                     // keeps running until _mainCancellationTokenSource is cancelled.
-                    ScanSerialPortAsyncAsync().ConfigureAwait(false);
+                    ScanSerialPortAsync().ConfigureAwait(false);
                 });
             }
             if (_uploadTask == null)
@@ -546,13 +546,13 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             SerialPort sp = null;
             try
             {
-                foreach (var portName in EnablePortNames)
+                foreach (var port in EnablePortNames)
                 {
-                    if (portName.Value >= 1)
+                    if (port.Value >= 1)
                     {
                         continue;
                     }
-                    sp = CreateSerialPort(portName.Key, DataReceivedHandler);
+                    sp = CreateSerialPort(port.Key, DataReceivedHandler);
                     if (!sp.IsOpen)
                     {
                         sp.Open();
@@ -593,7 +593,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                         {
                             continue;
                         }
-                        await LoadFileFormDriveAsync(item).ConfigureAwait(false);
+                        await LoadFileFromDriveAsync(item).ConfigureAwait(false);
                         _driveInfoChannel.TryRemove(key, out _);
                     }
                     catch (Exception ex)
@@ -664,7 +664,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             _logger.LogInformation("移除设备:{deviceNo}", deviceNo);
             DispatcherInvoke(() =>
             {
-                _addDrivcee.TryRemove(deviceNo, out _);
+                _addedDevices.TryRemove(deviceNo, out _);
                 var items = DeviceList.ToArray();
                 var index = -1;
                 for (int i = 0; i < items.Length; i++)
@@ -795,9 +795,9 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// </summary>
         private static string GetCacheDir()
         {
-            var availableFormat = DriveInfo.GetDrives().Where(t => t.DriveType == DriveType.Fixed).OrderBy(t => t.Name)
+            var lastFixedDrive = DriveInfo.GetDrives().Where(t => t.DriveType == DriveType.Fixed).OrderBy(t => t.Name)
                           .LastOrDefault();
-            if (availableFormat == null || availableFormat.Name.TrimEnd('\\') == "C:")
+            if (lastFixedDrive == null || lastFixedDrive.Name.TrimEnd('\\') == "C:")
             {
                 string cachePath = Path.Combine(Environment.CurrentDirectory, "audios_cache");
                 InitDirectory(cachePath);
@@ -805,7 +805,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             }
             else
             {
-                string basepath = Path.Combine(availableFormat.RootDirectory.FullName, "tools_audios_cache");
+                string basepath = Path.Combine(lastFixedDrive.RootDirectory.FullName, "tools_audios_cache");
                 InitDirectory(basepath);
                 return basepath;
             }
@@ -817,7 +817,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
         /// as done. Files already cached are queued. New files are copied to the cache, verified
         /// and then deleted from the badge.
         /// </summary>
-        private async Task LoadFileFormDriveAsync(DriveInfoDto device)
+        private async Task LoadFileFromDriveAsync(DriveInfoDto device)
         {
             await Task.CompletedTask;
             if (DeviceList.All(t => t.DeviceNo != device.DeviceNo))
@@ -1045,12 +1045,12 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
             {
                 if (cachedFile.Exists)
                 {
-                    var oldMd5 = Md5Utils.GetHashCodeFromFile(cachedFile.FullName);
+                    var tempMd5 = Md5Utils.GetHashCodeFromFile(cachedFile.FullName);
                     // This hashes only the first cachedFile.Length bytes of the source and hands
                     // back the hasher in that state. Completing it later yields the MD5 of the
                     // whole file.
-                    var cacheMd5 = Md5Utils.GetMd5FromFile(fileInfo.FullName, cachedFile.Length, out md5Calc);
-                    if (oldMd5 == cacheMd5)
+                    var sourcePrefixMd5 = Md5Utils.GetMd5FromFile(fileInfo.FullName, cachedFile.Length, out md5Calc);
+                    if (tempMd5 == sourcePrefixMd5)
                     {
                         cachedLength = cachedFile.Length;
                         read += cachedLength;
@@ -1085,15 +1085,14 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                             thisFileReadValue += length;
                             length = sourceStream.Read(buffer, 0, buffer.Length);
                             var readValue = read;
-                            var thisFileReadValue1 = thisFileReadValue;
                             DispatcherInvoke(() =>
                             {
-                                var file1 = FileInfoList.FirstOrDefault(t => t.CacheFilePath == file.CacheFilePath);
-                                if (file1 != null)
+                                var row = FileInfoList.FirstOrDefault(t => t.CacheFilePath == file.CacheFilePath);
+                                if (row != null)
                                 {
-                                    file1.StatusDesc = "缓存中";
+                                    row.StatusDesc = "缓存中";
                                     ProgressBarValue = (double)(readValue) / totals * 100;
-                                    file1.Progress = (double)(thisFileReadValue1) / totalLength * 100;
+                                    row.Progress = (double)(thisFileReadValue) / totalLength * 100;
                                 }
                             });
                         }
@@ -1109,13 +1108,13 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 {
                     file.StatusDesc = "校验中";
                 });
-                var newHash = Md5Utils.ToHexString(md5Calc.Hash);
-                var oldMd5Cache = Md5Utils.GetHashCodeFromFile(file.CacheFilePath);
+                var sourceHash = Md5Utils.ToHexString(md5Calc.Hash);
+                var cacheHash = Md5Utils.GetHashCodeFromFile(file.CacheFilePath);
                 // On a mismatch the cache copy is removed, so a bad file is never reported as
                 // cached.
-                if (newHash != oldMd5Cache)
+                if (sourceHash != cacheHash)
                 {
-                    _logger.LogWarning("文件hash不一致，文件名：{filename},old:{old},new:{new}", fileInfo.Name, newHash, oldMd5Cache);
+                    _logger.LogWarning("文件hash不一致，文件名：{filename},old:{old},new:{new}", fileInfo.Name, sourceHash, cacheHash);
                     File.Delete(file.CacheFilePath);
                     if (retryCount < 1)
                     {
@@ -1133,7 +1132,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
                 }
                 DispatcherInvoke(() =>
                 {
-                    file.FileMd5 = oldMd5Cache;
+                    file.FileMd5 = cacheHash;
                     file.StatusDesc = "已缓存";
                 });
                 return file.CacheFilePath;
@@ -1322,7 +1321,7 @@ namespace Evmevik.Application.UploadBadgeOffline.ViewModel
 
                     // An unknown UploadType, or no provider for it, throws here and is handled by
                     // the general catch below.
-                    var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+                    var uploadType = Enum.Parse<UploadTypeEnum>(_commonSettingsOptions.UploadType);
                     var uploadProvider = _uploadProviders.First(t => t.UploadType == uploadType);
                     var fileUrl = await uploadProvider.UploadAsync(file, cancellationToken);
                     if (cancellationToken.IsCancellationRequested)
