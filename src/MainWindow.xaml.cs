@@ -33,10 +33,7 @@ public partial class MainWindow
 
     private bool _initialized;
 
-    private const
-        int
-        WM_DEVICECHANGE =
-            537; // 移动设备、软盘、光驱或者视频捕捉卡 等 插入/拔出/改变windows系统消息
+    private const int WM_DEVICECHANGE = 537; // 移动设备、软盘、光驱或者视频捕捉卡 等 插入/拔出/改变windows系统消息
 
     private const int DBT_DEVICEARRIVAL = 32768; //插入光驱和软驱
 
@@ -53,11 +50,9 @@ public partial class MainWindow
         InitializeComponent();
         _autoplay = new MyQueryCancelAutoPlay();
         Serilog.Log.Information("初始化MainWindow中...");
-        var viewModel =
-            AppStartup.App.GetRequiredService<ViewModel.MainWindowModel>();
+        _viewModel = AppStartup.App.GetRequiredService<ViewModel.MainWindowModel>();
         _logger = AppStartup.App.GetRequiredService<ILogger<MainWindow>>();
-        DataContext = viewModel;
-        _viewModel = viewModel;
+        DataContext = _viewModel;
         _usbJob = AppStartup.App.GetRequiredService<UsbJob>();
         _usbJob.Start();
         _showTimer.Interval = TimeSpan.FromSeconds(3);
@@ -109,8 +104,8 @@ public partial class MainWindow
             // The main window handle, not the process id, is written to files/pid as a decimal
             // number. It is only written when a handle exists, which can be skipped if the window
             // has none yet.
-            var pId = Process.GetCurrentProcess().MainWindowHandle;
-            if (pId != IntPtr.Zero)
+            var windowHandle = Process.GetCurrentProcess().MainWindowHandle;
+            if (windowHandle != IntPtr.Zero)
             {
                 var pidPath = Path.Combine(Environment.CurrentDirectory, "files");
                 if (!Directory.Exists(pidPath))
@@ -118,7 +113,7 @@ public partial class MainWindow
                     Directory.CreateDirectory(pidPath);
                 }
 
-                File.WriteAllText(Path.Combine(pidPath, "pid"), pId.ToInt64().ToString());
+                File.WriteAllText(Path.Combine(pidPath, "pid"), windowHandle.ToInt64().ToString());
             }
             
             var startupInfo = AppStartup.App.GetRequiredService<StartupInfo>();
@@ -215,8 +210,7 @@ public partial class MainWindow
 
         switch (msg)
         {
-            case WM_DEVICECHANGE
-                :
+            case WM_DEVICECHANGE:
                 switch (wParam.ToInt32())
                 {
                     case DBT_DEVICEARRIVAL:
@@ -489,16 +483,16 @@ public partial class MainWindow
 
     private void TextBlock_Loaded(object sender, RoutedEventArgs e)
     {
-        if (sender is TextBlock d)
+        if (sender is TextBlock textBlock)
         {
-            var butt = GetAncestor<ListBox>(d);
-            if (butt == null)
+            var listBox = GetAncestor<ListBox>(textBlock);
+            if (listBox == null)
                 return;
             // Row numbers are 1-based positions in the items of the enclosing ListBox, which also
             // matches the ListView because it derives from ListBox. They are set once on load, so
             // they are not updated when the list is reordered.
-            var index = butt.Items.IndexOf(d.DataContext);
-            (sender as TextBlock).Text = (index + 1).ToString();
+            var index = listBox.Items.IndexOf(textBlock.DataContext);
+            textBlock.Text = (index + 1).ToString();
         }
     }
 
@@ -602,7 +596,7 @@ public partial class MainWindow
     {
         if (sender is ComboBox)
         {
-            (DataContext as ViewModel.MainWindowModel)!.Search(SearchDate.SelectedItem?.ToString() ?? "");
+            _viewModel.Search(SearchDate.SelectedItem?.ToString() ?? "");
         }
     }
 
@@ -614,7 +608,7 @@ public partial class MainWindow
             {
                 if (tabControl.SelectedIndex == 1)
                 {
-                    (DataContext as ViewModel.MainWindowModel)!.Search(SearchDate.SelectedItem?.ToString() ?? "");
+                    _viewModel.Search(SearchDate.SelectedItem?.ToString() ?? "");
                 }
             }
         }
@@ -622,7 +616,7 @@ public partial class MainWindow
 
     private void Search_OnClick(object sender, RoutedEventArgs e)
     {
-        (DataContext as ViewModel.MainWindowModel)!.Search(SearchDate.SelectedItem?.ToString() ?? "");
+        _viewModel.Search(SearchDate.SelectedItem?.ToString() ?? "");
     }
 
     private void SearchKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
@@ -631,7 +625,7 @@ public partial class MainWindow
         {
             if (HistoryItem.IsSelected && SearchTextBox.IsFocused)
             {
-                (DataContext as ViewModel.MainWindowModel)!.Search(
+                _viewModel.Search(
                     SearchDate.SelectedItem?.ToString() ?? "",
                     SearchTextBox.Text);
             }
