@@ -61,7 +61,7 @@ public partial class SettingsView : UserControl
     private void Initialize()
     {
         // 当前上传方式
-        var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+        var uploadType = Enum.Parse<UploadTypeEnum>(_commonSettingsOptions.UploadType);
         // Setting IsChecked raises OssUpload_OnChecked, which saves the type and builds the field
         // layout. The form is therefore first laid out here, not in XAML.
         HttpUpload.IsChecked = uploadType == UploadTypeEnum.http;
@@ -103,7 +103,7 @@ public partial class SettingsView : UserControl
             // warning shown in TipsText.
             if (_commonSettingsOptions.ConfigOrigin == ConfigOriginEnum.Local)
             {
-                var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+                var uploadType = Enum.Parse<UploadTypeEnum>(_commonSettingsOptions.UploadType);
                 // The password boxes have no bindings, so their values are copied into the options
                 // here before anything is saved.
                 _commonSettingsOptions.FtpConfig.FtpPass = FtpPass.Password;
@@ -171,7 +171,7 @@ public partial class SettingsView : UserControl
             }
         }
 
-        var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+        var uploadType = Enum.Parse<UploadTypeEnum>(_commonSettingsOptions.UploadType);
         HttpUploadEndpoint.Visibility = uploadType == UploadTypeEnum.http
             ? Visibility.Visible
             : Visibility.Collapsed;
@@ -201,7 +201,7 @@ public partial class SettingsView : UserControl
     private void EditConfigView_OnLoaded()
     {
         if (_commonSettingsOptions is null) return;
-        var uploadType = (UploadTypeEnum)Enum.Parse(typeof(UploadTypeEnum), _commonSettingsOptions.UploadType);
+        var uploadType = Enum.Parse<UploadTypeEnum>(_commonSettingsOptions.UploadType);
 
         switch (uploadType)
         {
@@ -338,7 +338,7 @@ public partial class SettingsView : UserControl
             // The network time is fetched once and the same value is written to every enabled port
             // in turn, so later badges lag by however long the earlier ports took. The timestamp
             // is sent as 14 digits, year first down to seconds, after AT+STIME=.
-            var currenttime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
+            var currentTime = await NtpTime.GetNetworkTimeAsync(_commonSettingsOptions.NtpServer);
             var model = AppStartup.App.GetRequiredService<MainWindowModel>();
             foreach (string portName in model.EnablePortNames.Keys)
             {
@@ -351,7 +351,7 @@ public partial class SettingsView : UserControl
                     {
                         sp.Open();
                     }
-                    sp.WriteLine($"AT+STIME={currenttime.ToString("yyyyMMddHHmmss")}");
+                    sp.WriteLine($"AT+STIME={currentTime.ToString("yyyyMMddHHmmss")}");
                     sp.Close();
                 }
                 catch (Exception ex)
@@ -414,13 +414,13 @@ public partial class SettingsView : UserControl
                     FtpPass.IsSafeEnabled = false;
                     FtpPass.ActualPasswordBox.Password = ftpConfigDto.FtpPass;
                     FtpPass.IsSafeEnabled = true;
-                    ((CommonSettingsOptions)DataContext).FtpConfig.FtpPass = ftpConfigDto.FtpPass;
-                    ((CommonSettingsOptions)DataContext).FtpConfig.FtpDir = ftpConfigDto.FtpDir;
+                    _commonSettingsOptions.FtpConfig.FtpPass = ftpConfigDto.FtpPass;
+                    _commonSettingsOptions.FtpConfig.FtpDir = ftpConfigDto.FtpDir;
                     _commonSettingsOptions.FtpConfig.FtpUser = ftpConfigDto.FtpUser;
                     _commonSettingsOptions.FtpConfig.FtpHost = ftpConfigDto.FtpHost;
                     // If the port does not parse, 22 is used.
                     _commonSettingsOptions.FtpConfig.FtpPort =
-                        int.TryParse(ftpConfigDto.FtpPort.ToString(), out var xx) ? xx : 22;
+                        int.TryParse(ftpConfigDto.FtpPort.ToString(), out var port) ? port : 22;
                     _commonSettingsOptions.FtpConfig.FtpEncryption = ftpConfigDto.FtpEncryption;
                     _commonSettingsOptions.FtpConfig.UploadRateLinmt = ftpConfigDto.UploadRateLinmt;
                     // Checking the button runs OssUpload_OnChecked, which saves the type and
